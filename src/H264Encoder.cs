@@ -252,7 +252,7 @@ internal sealed class H264Encoder : IDisposable
         {
             _staging = _gpu.Device.CreateTexture2D(new Texture2DDescription
             {
-                Width = Width, Height = Height,
+                Width = (uint)Width, Height = (uint)Height,
                 MipLevels = 1, ArraySize = 1,
                 Format = Format.NV12,
                 SampleDescription = new SampleDescription(1, 0),

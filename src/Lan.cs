@@ -11,7 +11,7 @@ internal static class Lan
         try
         {
             using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            s.Connect("8.8.8.8", 53);
+            s.Connect(Settings.Shared.RouteProbe, 53);
             var ip = (s.LocalEndPoint as IPEndPoint)?.Address;
             return ip is null || ip.Equals(IPAddress.Any) ? null : ip.ToString();
         }

@@ -42,10 +42,10 @@ sealed class Nv12Converter : IDisposable
         var desc = new VideoProcessorContentDescription
         {
             InputFrameFormat = VideoFrameFormat.Progressive,
-            InputWidth = inW,
-            InputHeight = inH,
-            OutputWidth = OutW,
-            OutputHeight = OutH,
+            InputWidth = (uint)inW,
+            InputHeight = (uint)inH,
+            OutputWidth = (uint)OutW,
+            OutputHeight = (uint)OutH,
             InputFrameRate = new Rational(60, 1),
             OutputFrameRate = new Rational(60, 1),
             Usage = VideoUsage.OptimalSpeed,
@@ -57,8 +57,8 @@ sealed class Nv12Converter : IDisposable
         {
             var td = new Texture2DDescription
             {
-                Width = OutW,
-                Height = OutH,
+                Width = (uint)OutW,
+                Height = (uint)OutH,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Format.NV12,
@@ -93,7 +93,7 @@ sealed class Nv12Converter : IDisposable
         {
             var desc = bgra.Description;
             if (_proc == null || desc.Width != _inW || desc.Height != _inH)
-                Setup(desc.Width, desc.Height);
+                Setup((int)desc.Width, (int)desc.Height);
 
             // Input views are cached per native texture pointer, since the capture pool keeps
             // reusing the same few textures.

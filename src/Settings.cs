@@ -71,6 +71,8 @@ class Settings
     /// device name. The tablet supplies the resolution/refresh — this only picks the screen.</summary>
     public string Display { get; set; } = "auto";
     public bool ScrollInvert { get; set; }
+    /// <summary>An outside address that Lan only routes towards, to learn the LAN address.</summary>
+    public string RouteProbe { get; set; } = "8.8.8.8";
     public List<DockItem> Dock { get; set; }
 
     [JsonIgnore] public LinkMode LinkMode

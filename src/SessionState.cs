@@ -1,0 +1,3 @@
+namespace Sidekik;
+
+enum SessionState { Waiting, Starting, Streaming, Failed }

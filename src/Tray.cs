@@ -1,0 +1,80 @@
+using System.Windows.Forms;
+
+namespace Sidekik;
+
+/// <summary>The tray icon and its menu: the session's state, link, resolution and display choices.</summary>
+sealed class Tray : IDisposable
+{
+    readonly Session _session;
+    readonly ContextMenuStrip _menu = new();
+    readonly ToolStripMenuItem _state = new() { Enabled = false };
+    readonly NotifyIcon _icon;
+    readonly SynchronizationContext _ui;
+
+    public Tray(Session session)
+    {
+        _session = session;
+        // Creating the menu installed the Forms context: the session's events come off the UI thread.
+        _ui = SynchronizationContext.Current!;
+        _menu.Items.Add(_state);
+        _menu.Items.Add(new ToolStripSeparator());
+        _menu.Items.Add(Choices("Connection", () => Enum.GetValues<LinkMode>().Select(m =>
+            (LinkModes.Title(m), m == Settings.Shared.LinkMode, (Action)(() => _session.SetLink(m))))));
+        _menu.Items.Add(Choices("Resolution", () => Enum.GetValues<ResolutionMode>().Select(m =>
+            (ResolutionModes.Title(m), m == Settings.Shared.ResolutionMode, (Action)(() =>
+            {
+                Settings.Shared.ResolutionMode = m;
+                _session.Restart();
+            })))));
+        _menu.Items.Add(Choices("Display", () => Displays.All().Select(m => (m.MenuTitle, m.Device))
+            .Prepend(("Automatic", "auto")).Select(d =>
+            (d.Item1, d.Item2.Equals(Settings.Shared.Display, StringComparison.OrdinalIgnoreCase), (Action)(() =>
+            {
+                Settings.Shared.Display = d.Item2;
+                Settings.Shared.Save();
+                _session.Restart();
+            })))));
+        _menu.Items.Add("Refresh picture", null, (_, _) => _session.Restart());
+        _menu.Items.Add("Reconnect tablet", null, (_, _) => _session.Reconnect());
+        _menu.Items.Add(new ToolStripSeparator());
+        _menu.Items.Add("Quit", null, (_, _) =>
+        {
+            _session.Stop();
+            _icon!.Visible = false;
+            Application.Exit();
+        });
+
+        _icon = new NotifyIcon { Icon = SystemIcons.Application, ContextMenuStrip = _menu, Visible = true };
+        ShowState();
+        _session.Changed += () => _ui.Post(_ => ShowState(), null);
+        _session.LinkAdopted += m => _ui.Post(_ =>
+            _icon.ShowBalloonTip(4000, "Sidekik", "The tablet chose " + LinkModes.Title(m), ToolTipIcon.Info), null);
+    }
+
+    void ShowState()
+    {
+        string text = _session.StateText;
+        _state.Text = text;
+        _icon.Text = text.Length > 127 ? text[..127] : text;   // NotifyIcon refuses longer tips
+    }
+
+    /// <summary>A submenu whose entries are built each time it opens, the current one checked.</summary>
+    static ToolStripMenuItem Choices(string title, Func<IEnumerable<(string Label, bool Current, Action Choose)>> entries)
+    {
+        var menu = new ToolStripMenuItem(title);
+        menu.DropDownItems.Add("…");   // a placeholder, so the submenu arrow shows
+        menu.DropDownOpening += (_, _) =>
+        {
+            menu.DropDownItems.Clear();
+            foreach (var (label, current, choose) in entries())
+                menu.DropDownItems.Add(new ToolStripMenuItem(label, null, (_, _) => choose()) { Checked = current });
+        };
+        return menu;
+    }
+
+    public void Dispose()
+    {
+        _icon.Dispose();
+        _menu.Dispose();
+    }
+}
