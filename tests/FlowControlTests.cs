@@ -22,12 +22,15 @@ public class FlowControlTests
         var next = flow.Ack(20);                              // 10 and 20 both done
         Assert.Same(tex[3], next?.Texture);
         Assert.Equal(40ul, next?.Micros);
-        Assert.Null(flow.Ack(20));                            // handed back once
-
-        Assert.NotNull(flow.Offer(tex[0], 50, out _));        // 40 and 50 in flight
+        Assert.NotNull(flow.Offer(tex[0], 50, out _));        // only 40 was in flight
         Assert.Null(flow.Offer(tex[1], 60, out _));
+        Assert.Equal(60ul, flow.Ack(40)?.Micros);
+        Assert.Null(flow.Ack(50));                            // room again, but 60 went out once
+
+        Assert.NotNull(flow.Offer(tex[2], 70, out _));        // 60 and 70 in flight
+        Assert.Null(flow.Offer(tex[3], 75, out _));
         flow.Reset();
-        Assert.NotNull(flow.Offer(tex[2], 70, out deferred)); // the window is empty again
+        Assert.NotNull(flow.Offer(tex[0], 80, out deferred)); // the window is empty again
         Assert.False(deferred);
         Assert.Null(flow.Ack(100));                           // and the held frame forgotten
     }

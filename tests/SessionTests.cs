@@ -1,4 +1,7 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Text.Json;
@@ -24,6 +27,16 @@ public class SessionTests
         Assert.Equal("127.0.0.1", json.GetProperty("host").GetString());
         Assert.Equal(h.Port, json.GetProperty("port").GetInt32());
         Assert.True(json.GetProperty("refusedUsb").GetBoolean());
+    }
+
+    [Fact]
+    public void ATakenPortIsReported()
+    {
+        using var h = new Harness();
+        var second = new Session();
+        second.Start();
+        Assert.Equal(SessionState.Failed, second.State);
+        Assert.StartsWith($"Port {h.Port} busy", second.StateText);
     }
 
     [Fact]
@@ -76,6 +89,7 @@ public class SessionTests
         using var t = new Tablet(h.Port, Tablet.Handshake());
         t.Next(PacketType.Link);
 
+        t.Send((ControlType)42, [1, 2, 3]);   // an unknown type is skipped
         var pong = new byte[8];
         BinaryPrimitives.WriteUInt64BigEndian(pong, Clock.NowMicros - 150_000);
         t.Send(ControlType.Pong, pong);
@@ -107,5 +121,17 @@ public class SessionTests
         using (var t = new Tablet(h.Port, (byte)ControlType.Input, new byte[20])) Assert.True(t.ClosedByServer());
         using (var t = new Tablet(h.Port, 0, "{\"model\":"u8.ToArray())) Assert.True(t.ClosedByServer());
         using (var t = new Tablet(h.Port, Tablet.Handshake())) Assert.Equal(new byte[12], t.Next(PacketType.Hello));
+    }
+
+    [Fact]
+    public void ATabletThatSaysNothingIsClosedAfterFiveSeconds()
+    {
+        using var h = new Harness();
+        using var silent = new TcpClient();
+        silent.Connect(IPAddress.Loopback, h.Port);
+        silent.ReceiveTimeout = 10_000;
+        var sw = Stopwatch.StartNew();
+        Assert.Equal(0, silent.GetStream().Read(new byte[1]));
+        Assert.InRange(sw.ElapsedMilliseconds, 4_500, 7_000);
     }
 }
