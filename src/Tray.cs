@@ -16,6 +16,7 @@ sealed class Tray : IDisposable
         _session = session;
         // Creating the menu installed the Forms context: the session's events come off the UI thread.
         _ui = SynchronizationContext.Current!;
+        _icon = new NotifyIcon { Icon = SystemIcons.Application, ContextMenuStrip = _menu };
         _menu.Items.Add(_state);
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add(Choices("Connection", () => Enum.GetValues<LinkMode>().Select(m =>
@@ -26,11 +27,11 @@ sealed class Tray : IDisposable
                 Settings.Shared.ResolutionMode = m;
                 _session.Restart();
             })))));
-        _menu.Items.Add(Choices("Display", () => Displays.All().Select(m => (m.MenuTitle, m.Device))
-            .Prepend(("Automatic", "auto")).Select(d =>
-            (d.Item1, d.Item2.Equals(Settings.Shared.Display, StringComparison.OrdinalIgnoreCase), (Action)(() =>
+        _menu.Items.Add(Choices("Display", () => Displays.All().Select(m => (Title: m.MenuTitle, m.Device))
+            .Prepend((Title: "Automatic", Device: "auto")).Select(d =>
+            (d.Title, d.Device.Equals(Settings.Shared.Display, StringComparison.OrdinalIgnoreCase), (Action)(() =>
             {
-                Settings.Shared.Display = d.Item2;
+                Settings.Shared.Display = d.Device;
                 Settings.Shared.Save();
                 _session.Restart();
             })))));
@@ -40,12 +41,12 @@ sealed class Tray : IDisposable
         _menu.Items.Add("Quit", null, (_, _) =>
         {
             _session.Stop();
-            _icon!.Visible = false;
+            _icon.Visible = false;
             Application.Exit();
         });
 
-        _icon = new NotifyIcon { Icon = SystemIcons.Application, ContextMenuStrip = _menu, Visible = true };
         ShowState();
+        _icon.Visible = true;
         _session.Changed += () => _ui.Post(_ => ShowState(), null);
         _session.LinkAdopted += m => _ui.Post(_ =>
             _icon.ShowBalloonTip(4000, "Sidekik", "The tablet chose " + LinkModes.Title(m), ToolTipIcon.Info), null);
