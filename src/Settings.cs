@@ -57,9 +57,9 @@ class DockItem
 /// <summary>Host settings, kept as JSON in the user's application data folder.</summary>
 class Settings
 {
-    public static Settings Shared { get; } = Load();
     static readonly string FilePath =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sidekik", "settings.json");
+    public static Settings Shared { get; } = Load();
 
     public string Link { get; set; } = "auto";            // "auto" | "usb" | "wifi"
     public string Resolution { get; set; } = "balanced";   // native | balanced | fast

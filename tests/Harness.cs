@@ -23,6 +23,8 @@ sealed class Harness : IDisposable
     {
         // The folders must exist, or GetFolderPath answers "" and both land in the working folder.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        // A value other than its default, for the test that the file is read back.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "config", "Sidekik")).FullName, "settings.json"), "{\"Fps\": 30}");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
     }
 
