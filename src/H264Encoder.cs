@@ -142,11 +142,11 @@ internal sealed class H264Encoder : IDisposable
             // tried.
             for (int i = 0; i < (int)count && _mft == null; i++)
             {
-                using var act = new IMFActivate(Marshal.ReadIntPtr(activates, i * nint.Size));
+                var act = new IMFActivate(Marshal.ReadIntPtr(activates, i * nint.Size));
                 try
                 {
                     // A missing name only changes the label; it does not skip the entry.
-                    try { Name = act.GetString(new Guid("60d0e559-52f8-4fa2-bbce-acdb34a8ec01")); }
+                    try { Name = act.GetString(new Guid("314FFBAE-5B41-4C95-9C19-4E7D586FACE3")); }
                     catch { Name = "H.264 MFT"; }
                     _mft = act.ActivateObject<IMFTransform>();
                 }
