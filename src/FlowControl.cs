@@ -28,6 +28,7 @@ class FlowControl
                 _held = (texture, micros);
                 return null;
             }
+            _held = null;   // older than this frame
             _inFlight.Enqueue(micros);
             return (texture, micros);
         }

@@ -33,6 +33,13 @@ public class FlowControlTests
         Assert.NotNull(flow.Offer(tex[0], 80, out deferred)); // the window is empty again
         Assert.False(deferred);
         Assert.Null(flow.Ack(100));                           // and the held frame forgotten
+
+        Assert.NotNull(flow.Offer(tex[1], 110, out _));
+        Assert.NotNull(flow.Offer(tex[2], 120, out _));
+        Assert.Null(flow.Offer(tex[3], 130, out _));          // held
+        flow.Window = 3;                                      // as a Pong grows it
+        Assert.NotNull(flow.Offer(tex[0], 140, out _));       // newer than the held frame
+        Assert.Null(flow.Ack(110));                           // so 130 never goes out after it
     }
 }
 
