@@ -4,7 +4,7 @@ namespace Sidekik.Tests;
 
 public class AdbBridgeTests
 {
-    const string UsbTablet = "R52N0          device product:gts8 model:SM_X706B device:gts8 transport_id:1";
+    internal const string UsbTablet = "R52N0          device product:gts8 model:SM_X706B device:gts8 transport_id:1";
 
     [Fact]
     public void UsbTabletGetsReverseThenTheApp()

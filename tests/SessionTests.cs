@@ -30,6 +30,28 @@ public class SessionTests
     }
 
     [Fact]
+    public void SettingsFileIsReadBack() => Assert.Equal(30, Settings.Shared.Fps);   // written by the Harness
+
+    [Fact]
+    public void TrayActionsReachTheConnectedTabletAndAdb()
+    {
+        using var h = new Harness(LinkMode.Auto, AdbBridgeTests.UsbTablet);
+        h.WaitForFirstPoll();
+        using var t = new Tablet(h.Port, Tablet.Handshake());
+        Harness.Eventually(() => h.Session.Stats.Link == "USB");
+
+        h.Session.SetLink(LinkMode.Wifi);
+        Assert.Equal("wifi", JsonDocument.Parse(t.Next(PacketType.Link)).RootElement.GetProperty("link").GetString());
+        Assert.Equal("wifi", Settings.Shared.Link);
+        Harness.Eventually(() => h.Calls.Contains($"-s R52N0 reverse --remove tcp:{h.Port}"));
+
+        h.Session.Reconnect();
+        Assert.True(t.ClosedByServer());
+        Harness.Eventually(() => h.Session.State == SessionState.Waiting);
+        Harness.Eventually(() => h.Calls.Any(c => c.StartsWith("-s R52N0 shell am start") && c.Contains("--es link wifi")));
+    }
+
+    [Fact]
     public void ATakenPortIsReported()
     {
         using var h = new Harness();
