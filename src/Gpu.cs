@@ -50,6 +50,7 @@ sealed class Gpu : IDisposable
 
     public void Dispose()
     {
+        WinRTDevice?.Dispose();   // it holds its own reference to Device
         VideoContext?.Dispose();
         VideoDevice?.Dispose();
         Context?.Dispose();

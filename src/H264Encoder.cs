@@ -574,6 +574,10 @@ internal sealed class H264Encoder : IDisposable
         // Cleared first so Encode drops frames and the event loop stops without logging a warning.
         _running = false;
         try { _mft?.ProcessMessage(TMessageType.NotifyEndOfStream, 0); } catch { }
+        // Shutting the asynchronous transform down ends a blocked GetEvent; the event thread is
+        // joined before the objects it uses are released.
+        try { using var shutdown = _mft?.QueryInterface<IMFShutdown>(); shutdown?.Shutdown(); } catch { }
+        _eventThread?.Join();
         try { _events?.Dispose(); } catch { }
         try { _mft?.Dispose(); } catch { }
         try { _manager?.Dispose(); } catch { }

@@ -295,17 +295,21 @@ class Session
     void OnFrame(MonitorCapture source, ID3D11Texture2D bgra, ulong micros)
     {
         Stats.OnCaptured();
-        var conv = _converter;
-        var encoder = _encoder;
-        if (conv == null || encoder == null || !ReferenceEquals(source, _capture)) return;   // stale
-        ID3D11Texture2D nv12;
-        try { nv12 = conv.Convert(bgra); }
-        catch (Exception e) { Log.Warn("convert: " + e.Message); return; }
+        // Under the pipeline lock, so Teardown cannot dispose the converter or encoder mid-frame.
+        lock (_pipelineLock)
+        {
+            var conv = _converter;
+            var encoder = _encoder;
+            if (conv == null || encoder == null || !ReferenceEquals(source, _capture)) return;   // stale
+            ID3D11Texture2D nv12;
+            try { nv12 = conv.Convert(bgra); }
+            catch (Exception e) { Log.Warn("convert: " + e.Message); return; }
 
-        // Flow control decides whether this frame goes to the encoder now.
-        var submit = _flow.Offer(nv12, micros, out bool deferred);
-        if (deferred) Stats.OnDeferred();
-        if (submit.HasValue) encoder.Encode(submit.Value.Texture, submit.Value.Micros);
+            // Flow control decides whether this frame goes to the encoder now.
+            var submit = _flow.Offer(nv12, micros, out bool deferred);
+            if (deferred) Stats.OnDeferred();
+            if (submit.HasValue) encoder.Encode(submit.Value.Texture, submit.Value.Micros);
+        }
     }
 
     void Deliver(StreamClient c, byte[] data, bool key, ulong micros)
@@ -340,10 +344,11 @@ class Session
                 break;
             case ControlType.FrameAck:
                 if (d.Length >= 8)
-                {
-                    var next = _flow.Ack(BinaryPrimitives.ReadUInt64BigEndian(d));
-                    if (next.HasValue) _encoder?.Encode(next.Value.Texture, next.Value.Micros);
-                }
+                    lock (_pipelineLock)
+                    {
+                        var next = _flow.Ack(BinaryPrimitives.ReadUInt64BigEndian(d));
+                        if (next.HasValue) _encoder?.Encode(next.Value.Texture, next.Value.Micros);
+                    }
                 break;
             case ControlType.Pong:
                 if (d.Length >= 8)

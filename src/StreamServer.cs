@@ -124,8 +124,9 @@ class StreamClient
             try { _stream.Write(packet); }
             catch { failed = true; }
         }
-        // Closed outside the lock: its handlers take the session's lock, whose holder may be sending.
-        if (failed) Close();
+        // Closed on a pool thread: its handlers take the session's lock, whose holder may be sending
+        // or joining the encoder thread that is sending here.
+        if (failed) ThreadPool.QueueUserWorkItem(_ => Close());
     }
 
     public void Close()

@@ -144,6 +144,15 @@ public unsafe class IMFMediaEventGenerator : ComObject
     }
 }
 
+[Guid("97EC2EA4-0E42-4937-97AC-9D6D328824E1")]
+public unsafe class IMFShutdown : ComObject
+{
+    public IMFShutdown(nint p) : base(p) { }
+
+    public void Shutdown() =>
+        ((Result)((delegate* unmanaged[Stdcall]<nint, int>)this[3])(NativePointer)).CheckError();
+}
+
 [Guid("EB533D5D-2DB6-40F8-97A9-494692014F07")]
 public unsafe class IMFDXGIDeviceManager : ComObject
 {
