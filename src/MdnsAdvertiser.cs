@@ -31,7 +31,7 @@ internal class MdnsAdvertiser
             _instance = DnsServiceConstructInstance(
                 $"{host}._screenmachine._tcp.local", $"{host}.local", ip is not null ? _ip4 : nint.Zero, nint.Zero,
                 (ushort)port, 0, 0, 2, new[] { "v", "port" }, new[] { "1", port.ToString() });
-            if (_instance == nint.Zero) { Log.Warn("mdns: could not construct the service instance"); return; }
+            if (_instance == nint.Zero) { Marshal.FreeHGlobal(_ip4); Log.Warn("mdns: could not construct the service instance"); return; }
 
             _callback = (status, _, _) =>
             {
