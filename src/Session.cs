@@ -2,10 +2,9 @@ using System;
 using System.Buffers.Binary;
 using System.Text;
 using System.Threading;
-using Sidekik;
 using Vortice.Direct3D11;
 
-namespace  Sidekik;
+namespace Sidekik;
 
 /// <summary>
 /// Whole-app orchestration: TCP server → handshake → capture → convert → encode → send → back-pressure.

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Sidekik;
 
-namespace  Sidekik;
+namespace Sidekik;
 
 enum ResolutionMode { Native, Balanced, Fast }
 enum LinkMode { Auto, Usb, Wifi }
