@@ -172,7 +172,7 @@ class AdbBridge
         // tablet's localhost:port no longer leads to the PC.
         if (d.IsUsb && mode != LinkMode.Wifi)
         {
-            var output = Run($"-s {d.Serial} reverse tcp:{_port} tcp:{_port}").Item1;
+            var output = Run($"-s {d.Serial} reverse tcp:{_port} tcp:{_port}").Output;
             // Output that starts with the port number is taken as success. Any other non-empty
             // text is logged.
             if (output.Length > 0 && !output.Trim().StartsWith(_port.ToString()))
@@ -189,7 +189,7 @@ class AdbBridge
         var host = Lan.PrimaryIPv4();
         var cmd = $"-s {d.Serial} shell am start -n {Activity} --es link {LinkModes.Key(mode)} --ei port {_port}"
                 + (host != null ? $" --es host {host}" : "");
-        var result = Run(cmd).Item1;
+        var result = Run(cmd).Output;
         // Any "Error" in the am start output is reported as a missing app.
         if (result.Contains("Error"))
             Log.Warn($"tablet app not installed on {d.Model}: {result.Trim()}");

@@ -34,14 +34,14 @@ internal class Launcher
 
     private static List<(string name, string path)> Shortcuts()
     {
-        var found = new List<(string, string)>();
+        var found = new List<(string name, string path)>();
         foreach (var dir in StartMenuDirs())
             try { found.AddRange(Directory.EnumerateFiles(dir, "*.lnk", SearchOption.AllDirectories)
                     .Select(p => (Path.GetFileNameWithoutExtension(p), p))); } catch { }
-        return found.Where(s => !s.Item1.Contains("uninstall", StringComparison.OrdinalIgnoreCase)
-                             && !s.Item1.Contains("readme", StringComparison.OrdinalIgnoreCase))
-            .GroupBy(s => s.Item1, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
-            .OrderBy(s => s.Item1).ToList();
+        return found.Where(s => !s.name.Contains("uninstall", StringComparison.OrdinalIgnoreCase)
+                             && !s.name.Contains("readme", StringComparison.OrdinalIgnoreCase))
+            .GroupBy(s => s.name, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
+            .OrderBy(s => s.name).ToList();
     }
 
     private List<DockItem> Defaults()
