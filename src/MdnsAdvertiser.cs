@@ -48,9 +48,9 @@ internal class MdnsAdvertiser
             _request = Marshal.AllocHGlobal(Marshal.SizeOf<DNS_SERVICE_REGISTER_REQUEST>());
             Marshal.StructureToPtr(req, _request, false);
 
-            uint status2 = DnsServiceRegister(_request, nint.Zero);
-            if (status2 != DNS_REQUEST_PENDING)
-                Log.Warn($"mdns: DnsServiceRegister returned {status2}; on Wi-Fi type the PC's IP on the tablet");
+            uint result = DnsServiceRegister(_request, nint.Zero);
+            if (result != DNS_REQUEST_PENDING)
+                Log.Warn($"mdns: DnsServiceRegister returned {result}; on Wi-Fi type the PC's IP on the tablet");
         }
         catch (Exception e)
         {
