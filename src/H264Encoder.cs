@@ -140,7 +140,7 @@ internal sealed class H264Encoder : IDisposable
 
             // The first entry that activates is used. Failures are logged and the next entry is
             // tried.
-            for (int i = 0; i < (int)count && _mft == null; i++)
+            for (int i = 0; i < count && _mft == null; i++)
             {
                 var act = new IMFActivate(Marshal.ReadIntPtr(activates, i * nint.Size));
                 try
@@ -159,7 +159,7 @@ internal sealed class H264Encoder : IDisposable
         finally
         {
             // Every returned entry is released and the array freed, even when activation throws.
-            for (int i = 0; i < (int)count; i++)
+            for (int i = 0; i < count; i++)
                 Marshal.Release(Marshal.ReadIntPtr(activates, i * nint.Size));
             Marshal.FreeCoTaskMem(activates);
         }
@@ -183,7 +183,7 @@ internal sealed class H264Encoder : IDisposable
             _manager.ResetDevice(_gpu.Device).CheckError();
             // The device manager is handed over before any media type is set, so the encoder can
             // read GPU textures directly.
-            _mft.ProcessMessage(TMessageType.SetD3DManager, (nuint)_manager.NativePointer.ToInt64());
+            _mft.ProcessMessage(TMessageType.SetD3DManager, (nuint)_manager.NativePointer);
         }
 
         // The output type is set before the input type; the NV12 input types are looked up
