@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace Sidekik;
 
 /// <summary>
-/// The dock widget for Windows: up to six items, replaced via widget.setItems
+/// The dock widget for Windows: up to six items, replaced via the tablet's SetDock
 /// and persisted in the settings. Launching moves the app's window to the
 /// captured display.
 /// </summary>
@@ -84,7 +84,7 @@ internal class Launcher
         });
     }
 
-    /// widget.setItems: the client sends its list of apps and URLs.
+    /// SetDock: the tablet sends its list of apps and URLs.
     public void SetItems(string json)
     {
         try

@@ -76,7 +76,7 @@ class Session
 
         SetState(SessionState.Waiting, "Waiting for tablet");
 
-        // The desktop duplication dies across lock / sleep; refresh the picture when the machine
+        // Capture dies across lock / sleep; refresh the picture when the machine
         // comes back rather than leaving a frozen image on the tablet until the next reconnect.
         Microsoft.Win32.SystemEvents.SessionSwitch += (_, e) =>
         {

@@ -10,7 +10,7 @@ enum ResolutionMode { Native, Balanced, Fast }
 enum LinkMode { Auto, Usb, Wifi }
 
 /// <summary>How the link kind travels — one place that keeps the string, the mode, and the
-/// human label the popover shows from drifting apart.</summary>
+/// human label the menu shows from drifting apart.</summary>
 static class LinkModes
 {
     public static string Key(LinkMode m) => m switch { LinkMode.Usb => "usb", LinkMode.Wifi => "wifi", _ => "auto" };
@@ -45,9 +45,9 @@ static class ResolutionModes
 
 class DockItem
 {
-    /// <summary>"app" or "folder"</summary>
+    /// <summary>"app" or "url"</summary>
     [JsonPropertyName("kind")] public string Kind { get; set; } = "app";
-    [JsonPropertyName("target")] public string Target { get; set; } = "";   // package or folder path
+    [JsonPropertyName("target")] public string Target { get; set; } = "";   // program or shortcut path, or the URL
     [JsonPropertyName("title")] public string Title { get; set; } = "";
 
     [JsonIgnore] public string Id => Kind + ":" + Target;
